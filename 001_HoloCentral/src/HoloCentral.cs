@@ -20,6 +20,8 @@ namespace Holo_Central
         private int LastKeepAlive;
         private bool FirstConnect = true;
         int OnlineUsers;
+        // The Holo Central host; HOLO_CENTRAL_HOST points it elsewhere, such as this machine.
+        private static readonly string CentralHost = Environment.GetEnvironmentVariable("HOLO_CENTRAL_HOST") ?? "central.example";
         public HoloCentral(string EmulatorName, int Release, string HoloName, string Url, string Languages, int PortListen)
         {
             try
@@ -39,7 +41,7 @@ namespace Holo_Central
 
                 //Conectando directiva HOLO
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                clientSocket.BeginConnect(new IPEndPoint(Dns.GetHostAddresses("central.example")[0], 27010), new AsyncCallback(OnConnect), null);          
+                clientSocket.BeginConnect(new IPEndPoint(Dns.GetHostAddresses(CentralHost)[0], 27010), new AsyncCallback(OnConnect), null);          
             }
             catch (Exception e)
             {
@@ -348,7 +350,7 @@ namespace Holo_Central
                         // This replaces the shared clientSocket field that OnConnect2 and
                         // OnRecieve2 use.
                         clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                        clientSocket.BeginConnect(new IPEndPoint(Dns.GetHostAddresses("central.example")[0], 27010), new AsyncCallback(OnConnect2), null);
+                        clientSocket.BeginConnect(new IPEndPoint(Dns.GetHostAddresses(CentralHost)[0], 27010), new AsyncCallback(OnConnect2), null);
                     }
                     catch (Exception) { }
                 }
