@@ -83,9 +83,8 @@ namespace Holo_Central_Test
             MySqlDataAdapter Adap = new MySqlDataAdapter(Comm);
 
             Adap.Fill(Table);
-            if (Table != null)
+            if (Table.Rows.Count > 0)
             {
-                // A missing variable throws here rather than returning the empty string.
                 return Table.Rows[0]["value"].ToString();
             }
             return "";
@@ -157,6 +156,7 @@ namespace Holo_Central_Test
             Console.WriteLine("Hotel Url: " + HotelUrl);
 
             Central = new HoloCentral(EmulatorName, 63, HotelName, HotelUrl.Split(new string[] { "://" }, StringSplitOptions.None)[1], "es:en", CentralPort);
+            Central.UpdateOnlineUsers(UsersOnline);
 
             // The lowest-priority thread keeps the process running after Main returns, since it is
             // a foreground thread.
