@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using MySql.Data.MySqlClient;
 using System.Data;
@@ -45,11 +46,9 @@ namespace Holo_Central_Test
 
                 Adap.Fill(Table);
 
-                if (Table == null)
+                if (Table.Rows.Count == 0)
                     return;
 
-                // An empty server_status table throws here; Fill leaves Table non-null, so the
-                // null check never returns.
                 DataRow Row = Table.Rows[0];
 
                 UsersOnline = Convert.ToInt32(Row["users_online"]);
@@ -148,14 +147,15 @@ namespace Holo_Central_Test
             catch (Exception eR3W)
             {
                 Console.WriteLine(eR3W.ToString());
+                return;
             }
 
-            // Runs even after a failed query, so the connection is free for Update to open.
+            // Closed after the query, so the connection is free for Update to open.
             mConnection.Close();
 
             Console.WriteLine("Hotel Url: " + HotelUrl);
 
-            Central = new HoloCentral(EmulatorName, 63, HotelName, HotelUrl.Split(new string[] { "://" }, StringSplitOptions.None)[1], "es:en", CentralPort);
+            Central = new HoloCentral(EmulatorName, 63, HotelName, HotelUrl.Split(new string[] { "://" }, StringSplitOptions.None).Last(), "es:en", CentralPort);
             Central.UpdateOnlineUsers(UsersOnline);
 
             // The lowest-priority thread keeps the process running after Main returns, since it is
