@@ -158,8 +158,8 @@ namespace Holo_Central
             return x;
         }
         /// <summary>
-        /// The value is sent to UDP stats queries as a single byte, so counts above 255 make those
-        /// replies throw.
+        /// The value is sent to UDP stats queries as a single byte, so counts above 255 leave those
+        /// queries unanswered.
         /// </summary>
         public void UpdateOnlineUsers(int OnlineUsers)
         {
@@ -167,7 +167,15 @@ namespace Holo_Central
         }
         private void OnConnect(IAsyncResult result)
         {
-            clientSocket.EndConnect(result);
+            try
+            {
+                clientSocket.EndConnect(result);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.ToString());
+                return;
+            }
 
             if (clientSocket.Connected)
             {
@@ -184,11 +192,9 @@ namespace Holo_Central
         }
         private void OnRecieve(IAsyncResult result)
         {
-            // EndReceive sits outside the try, so a receive failure is not caught by the handler
-            // below.
-            int count = clientSocket.EndReceive(result);            
             try
             {
+                int count = clientSocket.EndReceive(result);
                 if (buffer[0] == 1)
                 {
                     int length = buffer[1];
@@ -255,6 +261,7 @@ namespace Holo_Central
                         else if(type == 4)
                             Console.WriteLine("This tool is closed or has issues, please request a new tool.\nPress any key to exit...");
                         Console.WriteLine("Connection Cancelled.");
+                        clientSocket.Close();
                     }
                 }
             }
@@ -283,50 +290,59 @@ namespace Holo_Central
                     // the request.
                     if (buffer[1] == '1')
                     {
-                        if (buffer[0] == 1)
+                        try
                         {
-                            // The reply is 1, the name length, the name, the online users, the
-                            // release, the emulator name length, then the emulator name. Each char
-                            // and count goes through Convert.ToByte, which throws above 255.
-                            buffer = new byte[5 + HoloName.Length +
-                                              EmulatorName.Length];
-                            int contador = 0;
-                            buffer[contador++] = Convert.ToByte(1);
-                            buffer[contador++] = Convert.ToByte(HoloName.Length);
-                            for (int i = 0; i < HoloName.Length; i++)
+                            if (buffer[0] == 1)
                             {
-                                buffer[contador++] = Convert.ToByte(HoloName[i]);
+                                // The reply is 1, the name length, the name, the online users,
+                                // the release, the emulator name length, then the emulator name.
+                                // Each char and count goes through Convert.ToByte, which throws
+                                // above 255; the query then gets no reply.
+                                buffer = new byte[5 + HoloName.Length +
+                                                  EmulatorName.Length];
+                                int contador = 0;
+                                buffer[contador++] = Convert.ToByte(1);
+                                buffer[contador++] = Convert.ToByte(HoloName.Length);
+                                for (int i = 0; i < HoloName.Length; i++)
+                                {
+                                    buffer[contador++] = Convert.ToByte(HoloName[i]);
+                                }
+                                buffer[contador++] = Convert.ToByte(OnlineUsers);
+                                buffer[contador++] = Convert.ToByte(Release);
+                                buffer[contador++] = Convert.ToByte(EmulatorName.Length);
+                                for (int i = 0; i < EmulatorName.Length; i++)
+                                {
+                                    buffer[contador++] = Convert.ToByte(EmulatorName[i]);
+                                }
+                                clientSocket.SendTo(buffer, remoteEndPoint);
                             }
-                            buffer[contador++] = Convert.ToByte(OnlineUsers);
-                            buffer[contador++] = Convert.ToByte(Release);
-                            buffer[contador++] = Convert.ToByte(EmulatorName.Length);
-                            for (int i = 0; i < EmulatorName.Length; i++)
+                            else if (buffer[0] == 2)
                             {
-                                buffer[contador++] = Convert.ToByte(EmulatorName[i]);
+                                //KeepAlive
+                                buffer = new byte[1];
+                                buffer[0] = Convert.ToByte(2);
+                                clientSocket.SendTo(buffer, remoteEndPoint);
+                                // A received keep-alive is the only place LastKeepAlive is
+                                // refreshed. KeepAliveinMaster uses it to decide when to register
+                                // again.
+                                LastKeepAlive = Environment.TickCount;
                             }
-                            clientSocket.SendTo(buffer, remoteEndPoint);
+                            else if (buffer[0] == 3)
+                            {
+                                // The reply is 3, the URL length, then the URL characters.
+                                buffer = new byte[2 + Url.Length];
+                                buffer[0] = Convert.ToByte(3);
+                                buffer[1] = Convert.ToByte(Url.Length);
+                                for (int i = 0; i < Url.Length; i++)
+                                {
+                                    buffer[i + 2] = Convert.ToByte(Url[i]);
+                                }
+                                clientSocket.SendTo(buffer, remoteEndPoint);
+                            }
                         }
-                        else if (buffer[0] == 2)
+                        catch (Exception e)
                         {
-                            //KeepAlive
-                            buffer = new byte[1];
-                            buffer[0] = Convert.ToByte(2);
-                            clientSocket.SendTo(buffer, remoteEndPoint);
-                            // A received keep-alive is the only place LastKeepAlive is refreshed.
-                            // KeepAliveinMaster uses it to decide when to register again.
-                            LastKeepAlive = Environment.TickCount;
-                        }
-                        else if (buffer[0] == 3)
-                        {
-                            // The reply is 3, the URL length, then the URL characters.
-                            buffer = new byte[2 + Url.Length];
-                            buffer[0] = Convert.ToByte(3);
-                            buffer[1] = Convert.ToByte(Url.Length);
-                            for (int i = 0; i < Url.Length; i++)
-                            {
-                                buffer[i + 2] = Convert.ToByte(Url[i]);
-                            }
-                            clientSocket.SendTo(buffer, remoteEndPoint);
+                            Console.WriteLine(e.ToString());
                         }
                         // A fresh 5-byte buffer is needed because the reply branches replaced it
                         // with a differently sized array.
@@ -358,7 +374,15 @@ namespace Holo_Central
         }
         private void OnConnect2(IAsyncResult result)
         {
-            clientSocket.EndConnect(result);
+            try
+            {
+                clientSocket.EndConnect(result);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.ToString());
+                return;
+            }
 
             if (clientSocket.Connected)
             {
@@ -374,9 +398,9 @@ namespace Holo_Central
         }
         private void OnRecieve2(IAsyncResult result)
         {
-            int count = clientSocket.EndReceive(result);
             try
             {
+                int count = clientSocket.EndReceive(result);
                 if (buffer[0] == 1)
                 {
                     int length = buffer[1];
@@ -416,9 +440,10 @@ namespace Holo_Central
                 clientSocket.Close();
                 clientSocket.Dispose();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Console.WriteLine(e.ToString());
+                clientSocket.Close();
             }
         }
     }

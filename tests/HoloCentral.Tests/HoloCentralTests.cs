@@ -20,6 +20,9 @@ namespace Holo_Central_Tests
         private const string Database = "server=127.0.0.1;port=3306;user id=holo;password=holo;database=holo";
         private const int UdpPort = 30001;
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+        private static readonly byte[] Url = [3, 9, .. Encoding.ASCII.GetBytes("localhost")];
+        // The first line that the hotel prints for a failed link.
+        private const string LinkFailure = "System.Net.Sockets.SocketException";
         private readonly TcpListener Central = new TcpListener(IPAddress.Loopback, 27010);
         private readonly BlockingCollection<string> Output = new BlockingCollection<string>();
         private Process Hotel;
@@ -59,24 +62,31 @@ namespace Holo_Central_Tests
             Hotel.BeginOutputReadLine();
         }
 
-        private void WaitForLine(string Start)
+        private void WaitForLine(string Start, TimeSpan? Within = null)
         {
-            while (Output.TryTake(out string Line, Wait))
+            while (Output.TryTake(out string Line, Within ?? Wait))
                 if (Line.StartsWith(Start))
                     return;
             Assert.Fail("The hotel never printed: " + Start);
         }
 
-        // Plays the service for one registration: takes [1, 48], sends the encoded challenge, reads
-        // the answer and sends [2, Reply]. Returns the encoded port and proof that the hotel sent.
-        private (string Port, string Proof) Register(string Challenge, byte Reply, TimeSpan Within)
+        // Plays the service as the hotel opens the link: takes the hotel's connection and [1, 48].
+        private TcpClient Accept(TimeSpan Within)
         {
             Task<TcpClient> Accept = Central.AcceptTcpClientAsync();
             Assert.True(Accept.Wait(Within), "The hotel did not connect to Holo Central.");
-            using TcpClient Client = Accept.Result;
+            TcpClient Client = Accept.Result;
+            Client.GetStream().ReadTimeout = (int)Wait.TotalMilliseconds;
+            Assert.Equal(new byte[] { 1, 48 }, Read(Client.GetStream(), 2));
+            return Client;
+        }
+
+        // Plays the service for one registration: sends the encoded challenge, reads the answer and
+        // sends [2, Reply]. Returns the encoded port and proof that the hotel sent.
+        private (string Port, string Proof) Register(string Challenge, byte Reply, TimeSpan Within)
+        {
+            using TcpClient Client = Accept(Within);
             NetworkStream Stream = Client.GetStream();
-            Stream.ReadTimeout = (int)Wait.TotalMilliseconds;
-            Assert.Equal(new byte[] { 1, 48 }, Read(Stream, 2));
             Stream.Write([1, (byte)Challenge.Length, .. Encoding.ASCII.GetBytes(Challenge)]);
             byte[] Head = Read(Stream, 3);
             Assert.Equal(new byte[] { 2, 48 }, Head[..2]);
@@ -87,6 +97,15 @@ namespace Holo_Central_Tests
             if (Reply == 1)
                 Assert.Equal(-1, Stream.ReadByte());
             return (Port, Proof);
+        }
+
+        // Plays a service that resets the link once the hotel has opened it.
+        private void Reset(TimeSpan Within)
+        {
+            using TcpClient Client = Accept(Within);
+            Client.LingerState = new LingerOption(true, 0);
+            // Closed without the stream, which would end the link in order first.
+            Client.Client.Close();
         }
 
         private static byte[] Read(NetworkStream Stream, int Count)
@@ -124,8 +143,23 @@ namespace Holo_Central_Tests
 
             Assert.Equal(Stats("Holo Hotel", 12), Query(1));
             Assert.Equal(new byte[] { 2 }, Query(2));
-            byte[] Url = [3, 9, .. Encoding.ASCII.GetBytes("localhost")];
             Assert.Equal(Url, Query(3));
+        }
+
+        [Fact]
+        public void FailedLinkAtTheStartIsReportedAndTheProgramRuns()
+        {
+            StartHotel();
+            Reset(Wait);
+            WaitForLine(LinkFailure);
+            Assert.False(Hotel.HasExited);
+            Hotel.Kill(true);
+            Hotel.WaitForExit();
+
+            Central.Stop();
+            StartHotel();
+            WaitForLine(LinkFailure);
+            Assert.False(Hotel.HasExited);
         }
 
         [Fact]
@@ -147,14 +181,29 @@ namespace Holo_Central_Tests
         }
 
         [Fact]
-        public void MissingHotelNameAnswersAnEmptyName()
+        public void MissingHotelNameAndUrlSchemeStillRegister()
         {
             Sql("DELETE FROM cms_settings WHERE variable = @value", "cms_name");
+            Sql("UPDATE cms_settings SET value = @value WHERE variable = 'cms_url'", "localhost");
             StartHotel();
             Register("MOq1", 1, Wait);
             WaitForLine("Listen in UDP Port: " + UdpPort);
 
             Assert.Equal(Stats("", 0), Query(1));
+            Assert.Equal(new byte[] { 2 }, Query(2));
+            Assert.Equal(Url, Query(3));
+        }
+
+        [Fact]
+        public void StatsThatDoNotFitTheirBytesLeaveTheListenerRunning()
+        {
+            Sql("UPDATE server_status SET users_online = @value", 300);
+            StartHotel();
+            Register("MOq1", 1, Wait);
+            WaitForLine("Listen in UDP Port: " + UdpPort);
+
+            Assert.Throws<SocketException>(() => Query(1));
+            WaitForLine("System.OverflowException");
             Assert.Equal(new byte[] { 2 }, Query(2));
         }
 
@@ -181,9 +230,15 @@ namespace Holo_Central_Tests
             Register("MOq1", 1, Wait);
             WaitForLine("Listen in UDP Port: " + UdpPort);
 
-            // The watchdog looks every two minutes, and its count starts from the machine's boot.
+            // The watchdog looks every two minutes, and its count starts from the machine's boot. At
+            // its first look the service is down, at the second it resets the link, then it answers.
             TimeSpan Watchdog = TimeSpan.FromMilliseconds(120000 + Math.Max(0, 300000 - Environment.TickCount64));
-            Assert.Equal(("YkznYwv@", "Q/3o7tPCTU@@"), Register("Stc/LOn@", 1, Watchdog + Wait));
+            Central.Stop();
+            WaitForLine(LinkFailure, Watchdog + Wait);
+            Central.Start();
+            Reset(TimeSpan.FromMinutes(2) + Wait);
+            WaitForLine(LinkFailure);
+            Assert.Equal(("YkznYwv@", "Q/3o7tPCTU@@"), Register("Stc/LOn@", 1, TimeSpan.FromMinutes(2) + Wait));
 
             Assert.Equal(Stats("Holo Hotel", 0), Query(1));
             Assert.False(Hotel.HasExited);
