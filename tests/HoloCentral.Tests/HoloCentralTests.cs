@@ -73,9 +73,9 @@ namespace Holo_Central_Tests
         // Plays the service as the hotel opens the link: takes the hotel's connection and [1, 48].
         private TcpClient Accept(TimeSpan Within)
         {
-            Task<TcpClient> Accept = Central.AcceptTcpClientAsync();
-            Assert.True(Accept.Wait(Within), "The hotel did not connect to Holo Central.");
-            TcpClient Client = Accept.Result;
+            Task<TcpClient> Connection = Central.AcceptTcpClientAsync();
+            Assert.True(Connection.Wait(Within), "The hotel did not connect to Holo Central.");
+            TcpClient Client = Connection.Result;
             Client.GetStream().ReadTimeout = (int)Wait.TotalMilliseconds;
             Assert.Equal(new byte[] { 1, 48 }, Read(Client.GetStream(), 2));
             return Client;
