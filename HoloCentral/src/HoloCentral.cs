@@ -37,7 +37,7 @@ namespace Holo_Central
 
                 OnlineUsers = 0;
 
-                EncodeStaticProperties();
+                BuildBase64Tables();
 
                 //Conectando directiva HOLO
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -67,24 +67,24 @@ namespace Holo_Central
         /// run before any encode or decode, which is why the constructor calls it before
         /// connecting.
         /// </summary>
-        private static void EncodeStaticProperties()
+        private static void BuildBase64Tables()
         {
-            int TableCount = 63;
-            for (char Bytes = 'a'; Bytes <= 'z'; Bytes++)
+            int TableIndex = 63;
+            for (char Letter = 'a'; Letter <= 'z'; Letter++)
             {
-                if (Bytes == 'k') { charTable[TableCount--] = '+'; charTable[TableCount--] = '/'; }
-                if (Bytes == 'p')
+                if (Letter == 'k') { charTable[TableIndex--] = '+'; charTable[TableIndex--] = '/'; }
+                if (Letter == 'p')
                 {
-                    for (char MByte = 'A'; MByte <= 'Z'; MByte++)
+                    for (char UpperLetter = 'A'; UpperLetter <= 'Z'; UpperLetter++)
                     {
-                        if (MByte == 'K')
+                        if (UpperLetter == 'K')
                         {
-                            for (char NumByte = '0'; NumByte <= '9'; NumByte++) { charTable[TableCount--] = NumByte; }
+                            for (char Digit = '0'; Digit <= '9'; Digit++) { charTable[TableIndex--] = Digit; }
                         }
-                        charTable[TableCount--] = MByte;
+                        charTable[TableIndex--] = UpperLetter;
                     }
                 }
-                charTable[TableCount--] = Bytes;
+                charTable[TableIndex--] = Letter;
             }
            
             // Characters outside charTable keep byteTable value 0.
@@ -217,15 +217,15 @@ namespace Holo_Central
                         Packet[0] = 2; Packet[1] = 48;
 
                         Packet[2] = Convert.ToByte(PortListenOutput.Length);
-                        int count2 = 3;
+                        int offset = 3;
                         for (int i = 0; i < PortListenOutput.Length; i++)
                         {
-                            Packet[count2++] = Convert.ToByte(PortListenOutput[i]);
+                            Packet[offset++] = Convert.ToByte(PortListenOutput[i]);
                         }                        
-                        Packet[count2++] = Convert.ToByte(output.Length);
+                        Packet[offset++] = Convert.ToByte(output.Length);
                         for (int i = 0; i < output.Length; i++)
                         {
-                            Packet[count2++] = Convert.ToByte(output[i]);
+                            Packet[offset++] = Convert.ToByte(output[i]);
                         }
                         clientSocket.Send(Packet); buffer = new byte[10];
                         clientSocket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(OnRecieve), null);
@@ -419,15 +419,15 @@ namespace Holo_Central
                         Packet[0] = 2; Packet[1] = 48;
 
                         Packet[2] = Convert.ToByte(PortListenOutput.Length);
-                        int count2 = 3;
+                        int offset = 3;
                         for (int i = 0; i < PortListenOutput.Length; i++)
                         {
-                            Packet[count2++] = Convert.ToByte(PortListenOutput[i]);
+                            Packet[offset++] = Convert.ToByte(PortListenOutput[i]);
                         }
-                        Packet[count2++] = Convert.ToByte(output.Length);
+                        Packet[offset++] = Convert.ToByte(output.Length);
                         for (int i = 0; i < output.Length; i++)
                         {
-                            Packet[count2++] = Convert.ToByte(output[i]);
+                            Packet[offset++] = Convert.ToByte(output[i]);
                         }
                         clientSocket.Send(Packet); buffer = new byte[10];
                         // This hands the second reply to OnRecieve rather than OnRecieve2.

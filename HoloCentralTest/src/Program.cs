@@ -144,9 +144,9 @@ namespace Holo_Central_Test
                 HotelUrl = GetCmsValue("cms_url");
                 HotelName = GetCmsValue("cms_name");
             }
-            catch (Exception eR3W)
+            catch (Exception e)
             {
-                Console.WriteLine(eR3W.ToString());
+                Console.WriteLine(e.ToString());
                 return;
             }
 
