@@ -88,7 +88,7 @@ namespace Holo_Central
             }
            
             // Characters outside charTable keep byteTable value 0.
-            for (int i = 0; i < 64; i++) { byteTable[charTable[i]] = (byte)i; }
+            for (int i = 0; i < charTable.Length; i++) { byteTable[charTable[i]] = (byte)i; }
         }
         private static char[] StringToBase64(byte[] flujo, int longitud)
         {
@@ -181,8 +181,8 @@ namespace Holo_Central
             {
                 byte[] Packet = new byte[2];
                 // The opening frame is type 1 followed by the byte 48.
-                Packet[0] = Convert.ToByte(1);
-                Packet[1] = Convert.ToByte(48);
+                Packet[0] = 1;
+                Packet[1] = 48;
 
                 clientSocket.Send(Packet);
                 buffer = new byte[100];
@@ -274,7 +274,7 @@ namespace Holo_Central
         {
             Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             IPEndPoint listenPoint = new IPEndPoint(IPAddress.Any, PortListen);
-            EndPoint remoteEndPoint = (EndPoint)listenPoint;
+            EndPoint remoteEndPoint = listenPoint;
             clientSocket.Bind(listenPoint);
 
             byte[] buffer = new byte[5];
@@ -301,7 +301,7 @@ namespace Holo_Central
                                 buffer = new byte[5 + HoloName.Length +
                                                   EmulatorName.Length];
                                 int contador = 0;
-                                buffer[contador++] = Convert.ToByte(1);
+                                buffer[contador++] = 1;
                                 buffer[contador++] = Convert.ToByte(HoloName.Length);
                                 for (int i = 0; i < HoloName.Length; i++)
                                 {
@@ -320,7 +320,7 @@ namespace Holo_Central
                             {
                                 //KeepAlive
                                 buffer = new byte[1];
-                                buffer[0] = Convert.ToByte(2);
+                                buffer[0] = 2;
                                 clientSocket.SendTo(buffer, remoteEndPoint);
                                 // A received keep-alive is the only place LastKeepAlive is
                                 // refreshed. KeepAliveinMaster uses it to decide when to register
@@ -331,7 +331,7 @@ namespace Holo_Central
                             {
                                 // The reply is 3, the URL length, then the URL characters.
                                 buffer = new byte[2 + Url.Length];
-                                buffer[0] = Convert.ToByte(3);
+                                buffer[0] = 3;
                                 buffer[1] = Convert.ToByte(Url.Length);
                                 for (int i = 0; i < Url.Length; i++)
                                 {
@@ -387,8 +387,8 @@ namespace Holo_Central
             if (clientSocket.Connected)
             {
                 byte[] Packet = new byte[2];
-                Packet[0] = Convert.ToByte(1);
-                Packet[1] = Convert.ToByte(48);
+                Packet[0] = 1;
+                Packet[1] = 48;
 
                 clientSocket.Send(Packet);
                 buffer = new byte[100];
